@@ -47,6 +47,7 @@ public class FennoNexPlugin : PlugIn
     PluginUpdateCleanup.RemoveStaleVersions(logger);
     RhinoDoc.NewDocument += OnNewDocument;
     RhinoDoc.EndOpenDocument += OnEndOpenDocument;
+    Rhino.UI.Panels.RegisterPanel(this, typeof(MainPanelHost), "FennoNex");
     return baseReturnCode;
   }
 

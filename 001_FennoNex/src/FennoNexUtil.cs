@@ -3,7 +3,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using Rhino;
 using Rhino.DocObjects;
-using FennoNex.Exceptions;
+using static FennoNex.Exceptions;
 using Rhino.Geometry;
 using Rhino.UI;
 using System.IO;
@@ -14,8 +14,6 @@ using System.Security.Cryptography;
 using FennoNex.Geometry;
 using Semver;
 using Serilog;
-using Treble.Core.Services;
-using Treble.Core.Domain.Model;
 
 
 
@@ -241,7 +239,7 @@ namespace FennoNex
             return null;
         }
 
-        internal static Guid GetTrebleReferenceId(RhinoDoc doc)
+        internal static Guid GetTrebleReferenceId(this RhinoDoc doc)
         {
             if (doc is RhinoDoc)
             {
@@ -256,14 +254,14 @@ namespace FennoNex
             return Guid.Empty;
         }
 
-        public static Guid? GetDocumentModelId(RhinoDoc doc)
+        public static Guid? GetDocumentModelId(this RhinoDoc doc)
         {
             var modelIdStr = GetLayer(doc, TreblePaths.TrebleRoot, false)?.GetUserString(TREBLE_MODEL_ID_KEY);
             // A missing root layer, a missing key or an unparseable value all yield null.
             return Guid.TryParse(modelIdStr, out var id) ? id : null;
         }
 
-        public static void SetDocumentModelId(RhinoDoc doc, Guid modelId)
+        public static void SetDocumentModelId(this RhinoDoc doc, Guid modelId)
         {
             SetTrebleUserString(doc, TREBLE_MODEL_ID_KEY, modelId.ToString());
         }
@@ -280,21 +278,21 @@ namespace FennoNex
         /// Verify the document layers and show an error dialog if missing or unable to add
         /// layers to the document.
         /// </summary>
-        public static void VerifyTrebleLayers(RhinoDoc document)
+        public static void VerifyTrebleLayers(this RhinoDoc document)
         {
             if (!VerifyLayerPath(document, TreblePaths.Geometry, out _, out var msg))
             {
-                Dialogs.ShowMessage($"Error verifying Treble layers:\n{msg}", "", ShowMessageButton.OK, ShowMessageIcon.Error);
+                Rhino.UI.Dialogs.ShowMessage($"Error verifying Treble layers:\n{msg}", "", ShowMessageButton.OK, ShowMessageIcon.Error);
             }
         }
 
-        internal static void CreateTrebleMetadata(RhinoDoc doc, bool showVerificationDialog = true)
+        internal static void CreateTrebleMetadata(this RhinoDoc doc, bool showVerificationDialog = true)
         {
             // This feature should not be accessible unless the domain user is logged in.
             if (Host.GetService<FennoNex.Services.UserContext.IUserContext>().CurrentUser == null) return;
 
             var msgRes = showVerificationDialog ?
-                Dialogs.ShowMessage(
+                Rhino.UI.Dialogs.ShowMessage(
                     $"In order to use the Treble plug-in some metadata and layers must be added to the file.\nDo you want to add Treble layers and metadata to {doc.Name}?",
                     $"Add Treble metadata to {doc.Name}?",
                     ShowMessageButton.YesNo, ShowMessageIcon.Question) :
@@ -312,7 +310,7 @@ namespace FennoNex
             }
         }
 
-        internal static bool IsUnitSystemSupported(RhinoDoc doc, bool showWarningDialog = false)
+        internal static bool IsUnitSystemSupported(this RhinoDoc doc, bool showWarningDialog = false)
         {
             // Meter models are accepted on any Rhino version. Other units require Rhino 7.17.0 or
             // later, per the comment below.
@@ -334,7 +332,7 @@ namespace FennoNex
 
             if (showWarningDialog)
             {
-                Dialogs.ShowMessage($"Model units must be in meters. Update Rhino to >= {requiredVersion} for arbitrary model unit support.",
+                Rhino.UI.Dialogs.ShowMessage($"Model units must be in meters. Update Rhino to >= {requiredVersion} for arbitrary model unit support.",
                 "Unsupported model units", ShowMessageButton.OK, ShowMessageIcon.Warning);
             }
 
@@ -401,7 +399,7 @@ namespace FennoNex
 
         internal static void ShowError(string message, string title)
         {
-            Dialogs.ShowMessage(message, title, ShowMessageButton.OK, ShowMessageIcon.Error);
+            Rhino.UI.Dialogs.ShowMessage(message, title, ShowMessageButton.OK, ShowMessageIcon.Error);
         }
 
         public static void SelectObjects(RhinoDoc doc, List<Guid> objectIds, bool redraw = true)
@@ -508,7 +506,7 @@ namespace FennoNex
                     if (layerIndex < 0)
                     {
                         _log.Warning("Geometry layer missing for {RhinoDocPath}", doc.Path);
-                        Dialogs.ShowMessage("Geometry layer is missing", "", ShowMessageButton.OK, ShowMessageIcon.Error);
+                        Rhino.UI.Dialogs.ShowMessage("Geometry layer is missing", "", ShowMessageButton.OK, ShowMessageIcon.Error);
                         // The early returns inside the try skip setting success, so the finally
                         // block disposes exportDoc and deletes the temporary folder.
                         return null;
@@ -526,7 +524,7 @@ namespace FennoNex
                         // CopyLayerRecursive keeping each object's ID and on SaveAs and
                         // OpenHeadless preserving those IDs.
                         RhinoUtil.SelectObjects(doc, failedCopyIds);
-                        Dialogs.ShowMessage("Some parts of the geometry could not be copied.\n These objects have been selected.", "", ShowMessageButton.OK, ShowMessageIcon.Error);
+                        Rhino.UI.Dialogs.ShowMessage("Some parts of the geometry could not be copied.\n These objects have been selected.", "", ShowMessageButton.OK, ShowMessageIcon.Error);
                         return null;
                     }
                 }
@@ -638,7 +636,7 @@ namespace FennoNex
         /// <summary>
         /// Gets a SHA-256 hash of the geometry on the Treble geometry layer and its child layers.
         /// </summary>
-        public static string GetTrebleGeometryHash(RhinoDoc doc)
+        public static string GetTrebleGeometryHash(this RhinoDoc doc)
         {
             if (doc == null)
             {
@@ -674,7 +672,7 @@ namespace FennoNex
         /// <summary>
         /// This is an alias; it hashes the same layers as GetTrebleGeometryHash.
         /// </summary>
-        public static string GetTrebleSourceGeometryHash(RhinoDoc doc) => GetTrebleGeometryHash(doc);
+        public static string GetTrebleSourceGeometryHash(this RhinoDoc doc) => GetTrebleGeometryHash(doc);
 
         private static void CollectLayerGeometryRecursive(RhinoDoc doc, int layerIndex, List<(GeometryBase geometry, Guid objectId, string layerPath)> results)
         {
@@ -731,7 +729,7 @@ namespace FennoNex
             }
         }
 
-        public static bool TrySaveThumbnail(RhinoDoc doc, string thumbnailPath)
+        public static bool TrySaveThumbnail(this RhinoDoc doc, string thumbnailPath)
         {
             try
             {

@@ -93,7 +93,7 @@ public class IOUtil
                 Process.Start(startInfo);
             }
             else
-                RhinoUtil.ShowError("Directory does not exist\n" + folderPath);
+                RhinoUtil.ShowError("Directory does not exist\n" + folderPath, "");
         }
         catch (Exception ex)
         {

@@ -1,3 +1,5 @@
+using System.Windows;
+
 namespace FennoNex.Dialogs
 {
     public partial class IssueReportDialog : RhinoWindow

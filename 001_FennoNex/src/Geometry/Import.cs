@@ -1,5 +1,5 @@
 using Serilog;
-using FennoNex.Exceptions;
+using static FennoNex.Exceptions;
 using FennoNex.Services.TrebleApp;
 
 namespace FennoNex.Geometry;

@@ -80,7 +80,7 @@ public sealed class RhinoDocumentService : IRhinoDocumentService
         var threeDmPath = Path.Combine(tempFolder, "source_geometry.3dm");
         zipFilePath = Path.Combine(tempFolder, zipFileName);
 
-        if (!FennoNex.Geometry.Export.TryExportTrebleGeometry(doc, threeDmPath, includeTrebleMetadata: false))
+        if (!FennoNex.Geometry.Export.TryExportTrebleGeometry(doc, threeDmPath, isDebug: false))
             return false;
 
         IOUtil.CreateZipFile(new FileInfo(threeDmPath), zipFilePath);

@@ -14,17 +14,12 @@ using Rhino.Geometry;
 using Semver;
 using Serilog;
 using Serilog.Events;
-using Treble.Core.Models;
-using Treble.Core.Models.Sdk.Materials;
-using Treble.Core.Services;
 using FennoNex.Services;
 using FennoNex.Services.Authentication;
 using FennoNex.Services.GeometryCheck;
 using FennoNex.Services.RhinoAbstractions;
 using FennoNex.Services.TrebleApp;
 using FennoNex.Services.UserContext;
-using FennoNex.Model;
-using FennoNex.View;
 using UnitsNet;
 using UnitsNet.Units;
 
@@ -235,8 +230,8 @@ namespace FennoNex.ViewModel
                 // metadata layers without wiping the freshly fetched geometry.
                 if (!HasTrebleMetadata)
                 {
-                    // deleteExistingMetaData is false so the just-fetched geometry is not removed.
-                    _rhinoDocService.CreateTrebleMetadata(deleteExistingMetaData: false);
+                    // No question is asked: the user has already chosen to fetch into this document.
+                    _rhinoDocService.CreateTrebleMetadata(showVerificationDialog: false);
                     HasTrebleMetadata = _rhinoDocService.HasTrebleMetadata();
                 }
                 sw.Stop();

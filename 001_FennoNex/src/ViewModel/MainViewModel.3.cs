@@ -8,40 +8,14 @@ using System.Collections.ObjectModel;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
-using Treble.Core;
-using Treble.Core.Hashing;
-using FennoNex.Config;
 using FennoNex.Config.Logging;
 using FennoNex.Services;
 using FennoNex.Services.TrebleApp;
-using FennoNex.UI.Command;
 
 namespace FennoNex.ViewModel;
 
 public sealed partial class MainViewModel : ObservableObject
 {
-    [ObservableProperty]
-    private bool _isDebugMode;
-
-    [ObservableProperty]
-    private bool _hasModels;
-
-    [ObservableProperty]
-    private ProjectDto _selectedProject;
-
-    [ObservableProperty]
-    private SpaceDto _selectedSpace;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasSelectedModelId))]
-    [NotifyPropertyChangedFor(nameof(ModelUploadButtonText))]
-    [NotifyPropertyChangedFor(nameof(IsPrimaryButtonEnabled))]
-    private ModelDto _selectedModel;
-
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(PrimaryButtonCommand))]
-    private ModelBaseDto _selectedModelBase;
-
     [RelayCommand]
     private async Task SubmitFeedbackAsync()
     {
@@ -404,7 +378,7 @@ public sealed partial class MainViewModel : ObservableObject
             bool replaceExisting = !_rhinoDocService.HasGeometryLayer() || _dialogService.ShowYesNoCancelQuestion(message:
                 "Fetching this geometry will replace all geometry in the " + TreblePaths.TrebleRoot + " layer.\n"
                 + "Do you want to replace existing Treble geometry?",
-                caption: "Replace existing Treble geometry?") == true;
+                title: "Replace existing Treble geometry?") == true;
             if (replaceExisting)
             {
                 await FetchSelectedModel(modelId);

@@ -1,31 +1,15 @@
 using System.Collections.ObjectModel;
 using System.Diagnostics.CodeAnalysis;
 using System.IO.Compression;
-using Git.Wrapper;
 using System.Windows;
 using AsyncAwaitBestPractices;
-using AsyncAwaitBestPractices.MVVM;
 using CommunityToolkit.Mvvm.ComponentModel;
 using Microsoft.Extensions.Logging;
 using Rhino.PlugIns;
 using Sentry;
-using Treble.Core;
-using Treble.Core.GIT;
-using Treble.Core.Rhino;
-using FennoNex.Rhino;
-using Treble.Core.Rhino.Enum;
-using Treble.Core.Utils;
-using FennoNex.Converter;
-using FennoNex.General.Extension;
-using FennoNex.Properties;
 using FennoNex.Services;
-using FennoNex.Services.GIT;
 using FennoNex.Services.GeometryCheck;
-using FennoNex.Services.Logging;
 using FennoNex.Services.TrebleApp;
-using FennoNex.Services.Trebleshot;
-using static FennoNex.General.Utils.ModelUtils;
-using FennoNex.Models.AppConfig;
 
 namespace FennoNex.ViewModel;
 
@@ -35,14 +19,8 @@ public sealed partial class MainViewModel : ObservableObject
 
     // --- Uploading ---
 
-    [ObservableProperty]
-    public partial bool IsUploadDialogInitializing { get; set; }
 
-    [ObservableProperty]
-    public partial ObservableCollection<ProjectDto> UploadDialogProjects { get; set; }
 
-    [ObservableProperty]
-    public partial ProjectDto UploadDialogSelectedProject { get; set; }
 
     partial void OnUploadDialogSelectedProjectChanged(ProjectDto value)
     {
@@ -52,34 +30,16 @@ public sealed partial class MainViewModel : ObservableObject
         LoadUploadDialogSpaces(version).SafeFireAndForget(e => _log.LogError(e, "LoadUploadDialogSpaces failed"));
     }
 
-    [ObservableProperty]
-    public partial ObservableCollection<SpaceDto> UploadDialogSpaces { get; set; }
 
-    [ObservableProperty]
-    public partial SpaceDto UploadDialogSelectedSpace { get; set; }
 
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(HasUploadModelName))]
-    public partial string UploadModelName { get; set; }
 
-    [ObservableProperty]
-    public partial string UploadDialogError { get; set; }
 
     // --- Fetching ---
 
-    [ObservableProperty]
-    public partial bool IsFetchDialogOpen { get; set; }
 
-    [ObservableProperty]
-    public partial bool IsFetchDialogInitializing { get; set; }
 
-    [ObservableProperty]
-    public partial bool IsFetchDialogLoadingModels { get; set; }
 
-    [ObservableProperty]
-    public partial List<ProjectDto> FetchDialogProjects { get; set; } = [];
 
-    [ObservableProperty]
-    public partial ProjectDto? FetchDialogSelectedProject { get; set; }
 
     partial void OnFetchDialogSelectedProjectChanged(ProjectDto? value)
     {
@@ -89,53 +49,24 @@ public sealed partial class MainViewModel : ObservableObject
         LoadFetchDialogSpaces(version).SafeFireAndForget(e => _log.LogError(e, "LoadFetchDialogSpaces failed"));
     }
 
-    [ObservableProperty]
-    public partial List<SpaceDto> FetchDialogSpaces { get; set; } = [];
 
-    [ObservableProperty]
-    public partial SpaceDto? FetchDialogSelectedSpace { get; set; }
 
-    [ObservableProperty]
-    public partial List<ModelBaseView> FetchDialogModelBases { get; set; } = [];
 
     // --- Creating Projects ---
 
-    [ObservableProperty]
-    public partial bool IsCreateProjectDialogOpen { get; set; }
 
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(HasNewProjectName))]
-    public partial string NewProjectName { get; set; }
 
-    [ObservableProperty]
-    public partial string NewProjectDescription { get; set; }
 
-    [ObservableProperty]
-    public partial string CreateProjectError { get; set; }
 
     // --- Creating Spaces ---
 
-    [ObservableProperty]
-    public partial bool IsCreateSpaceDialogOpen { get; set; }
 
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(HasNewSpaceName))]
-    public partial string NewSpaceName { get; set; }
 
-    [ObservableProperty]
-    public partial string NewSpaceDescription { get; set; }
 
-    [ObservableProperty]
-    public partial string NewSpaceTag { get; set; }
 
-    [ObservableProperty]
-    public partial string CreateSpaceError { get; set; }
 
     // ── Trebleshot state ──────────────────────────────────────────────────
 
-    [ObservableProperty,
-     NotifyPropertyChangedFor(nameof(PrimaryButtonText),
-                              nameof(PrimaryButtonCommand),
-                              nameof(PrimaryButtonCommandParameter))]
-    public partial bool HasTrebleMetadata { get; set; }
 
     /// <summary>
     /// The primary button's text, command and parameter all depend on this flag, so all three are
@@ -156,10 +87,6 @@ public sealed partial class MainViewModel : ObservableObject
 
     // ---- GeometryCheck ----
 
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(CanRunGeometryCheck),
-                                                  nameof(CheckGeometryButtonText),
-                                                  nameof(IsPrimaryButtonEnabled))]
-    public partial bool IsGeometryCheckRunning { get; set; }
 
     /// <summary>
     /// The running flag changes what the primary button shows, whether it is enabled and whether it
@@ -176,12 +103,6 @@ public sealed partial class MainViewModel : ObservableObject
         OnPropertyChanged(nameof(ShowPrimaryButton));
     }
 
-    [ObservableProperty,
-     NotifyPropertyChangedFor(nameof(PrimaryButtonText),
-                              nameof(PrimaryButtonCommand),
-                              nameof(PrimaryButtonCommandParameter),
-                              nameof(IsPrimaryButtonEnabled))]
-    public partial bool HasGeometryCheckResults { get; set; }
 
     partial void OnHasGeometryCheckResultsChanged(bool value)
     {
@@ -192,9 +113,6 @@ public sealed partial class MainViewModel : ObservableObject
     }
 
     // ---- Upload ----
-    [ObservableProperty,
-     NotifyPropertyChangedFor(nameof(UploadProgressPercent), nameof(UploadProgressText))]
-    public partial long UploadBytesTransferred { get; set; }
 
     /// <summary>
     /// Progress percent and text are derived from transferred and total bytes, so they are
@@ -206,9 +124,6 @@ public sealed partial class MainViewModel : ObservableObject
         OnPropertyChanged(nameof(UploadProgressText));
     }
 
-    [ObservableProperty,
-     NotifyPropertyChangedFor(nameof(UploadProgressPercent), nameof(UploadProgressText), nameof(IsUploadInProgress))]
-    public partial long UploadTotalBytes { get; set; }
 
     /// <summary>
     /// A change in the total also changes IsUploadInProgress, which is raised here along with the
@@ -222,9 +137,6 @@ public sealed partial class MainViewModel : ObservableObject
     }
 
     // ── GeometryCheck results ─────────────────────────────────────────
-    [ObservableProperty,
-     NotifyPropertyChangedFor(nameof(OffenseCount), nameof(HasZoomableOffenses), nameof(AreNavArrowsEnabled), nameof(OffenseLabel))]
-    public partial FeedbackItem? SelectedFeedbackItem { get; set; }
 
     // Called by MVVM source-gen when SelectedFeedbackItem changes — ensures conduit
     // always reflects the new selection regardless of which code path triggered it
@@ -283,9 +195,6 @@ public sealed partial class MainViewModel : ObservableObject
         }
     }
 
-    [ObservableProperty,
-     NotifyPropertyChangedFor(nameof(FeedbackToggleTooltip))]
-    public partial bool IsFeedbackPreviewOn { get; set; }
 
     /// <summary>
     /// Toggling the preview rebuilds the conduit in both directions, so switching it off also goes

@@ -9,22 +9,10 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
 using Ookii.Dialogs.Wpf;
 using Rhino;
-using Treble;
-using Treble.Messages;
-using FennoNex.Settings;
-using FennoNex.Messages;
 using FennoNex.Services;
 using FennoNex.Services.BinaryStore;
 using FennoNex.Services.GeometryCheck;
-using FennoNex.Services.IFC;
-using FennoNex.Services.JsonRpc;
-using FennoNex.Services.ModelLoad;
 using FennoNex.Services.TrebleApp;
-using FennoNex.Services.Update;
-using FennoNex.View.Card;
-using FennoNex.View.FetchDialog;
-using FennoNex.View.Login;
-using FennoNex.View.Settings;
 using static FennoNex.Util;
 using System.Net.Http;
 using Microsoft.Extensions.DependencyInjection;
@@ -39,6 +27,13 @@ namespace FennoNex.ViewModel
 {
     public sealed partial class MainViewModel : ObservableObject
     {
+        [RelayCommand]
+        private async Task CheckGeometry()
+        {
+            if (CanRunGeometryCheck)
+                await ExportAndRunGeometryCheckAsync();
+        }
+
         async Task ExportAndRunGeometryCheckAsync()
         {
             _log.LogInformation("{Method}: starting geometry check", nameof(CheckGeometry));

@@ -4,11 +4,10 @@ using System.Linq;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
-using FennoNex.Exceptions;
+using static FennoNex.Exceptions;
 using FennoNex.Services;
 using FennoNex.Services.BinaryStore;
 using FennoNex.Services.GeometryCheck;
-using FennoNex.Services.Oidc;
 using FennoNex.Services.RhinoAbstractions;
 using FennoNex.Services.TrebleApp;
 using UnitsNet;
@@ -115,8 +114,8 @@ public sealed partial class MainViewModel : ObservableObject
             {
                 _log.LogDebug("Geometry check progress: {Status} ({Percent}%)", p.Status, p.Percent);
             });
-            // The check is given ten minutes; if the token is cancelled, RunAsync is expected to
-            // return null, which is reported as a timeout below.
+            // The check is given ten minutes; when the token is cancelled, RunAsync cancels the check
+            // on the service and throws OperationCanceledException, which ends in the catch below.
             using var geometryCheckCts = new CancellationTokenSource(TimeSpan.FromMinutes(10));
             var geometryCheckResult = await _geometryCheckService.RunAsync(sourceGeometryId, checkProgress, geometryCheckCts.Token);
             if (geometryCheckResult == null)

@@ -7,7 +7,6 @@ using System.Windows.Input;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using AsyncAwaitBestPractices;
-using RhinoWindows;
 using FennoNex.Services.Authentication;
 using FennoNex.Services.TrebleApp;
 using FennoNex.Services.BinaryStore;
@@ -64,6 +63,10 @@ public sealed partial class MainViewModel : ObservableObject
     [NotifyPropertyChangedFor(nameof(PrimaryButtonCommand))]
     private ModelBaseDto _selectedModelBase = null!;
 
+    /// <summary>
+    /// The selection feeds the primary button's command parameter, so that property is
+    /// re-raised on change.
+    /// </summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(PrimaryButtonCommandParameter))]
     private ModelBaseView _selectedModelBaseView = null!;
@@ -119,9 +122,14 @@ public sealed partial class MainViewModel : ObservableObject
     [ObservableProperty] private bool _isAuthenticated;
     [ObservableProperty] private bool _isUnsupportedVersion;
     [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(CanRunGeometryCheck), nameof(IsPrimaryButtonEnabled))]
+    [NotifyPropertyChangedFor(nameof(CanRunGeometryCheck), nameof(IsPrimaryButtonEnabled), nameof(PrimaryButtonText), nameof(PrimaryButtonCommand), nameof(PrimaryButtonCommandParameter))]
     private bool _hasTrebleMetadata;
 
+    /// <summary>
+    /// Geometry presence alters both the button label and the command it runs, so every
+    /// dependent computed property must be re-raised here or bindings keep showing stale
+    /// values.
+    /// </summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(CanRunGeometryCheck), nameof(IsPrimaryButtonEnabled), nameof(PrimaryButtonText), nameof(PrimaryButtonCommand))]
     private bool _hasTrebleGeometry;
@@ -130,12 +138,20 @@ public sealed partial class MainViewModel : ObservableObject
     [ObservableProperty] private string? _userEmail;
 
     // Geometry check state (raw fields for view-model logic)
-    [ObservableProperty] private bool _isGeometryCheckRunning;
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(CanRunGeometryCheck), nameof(CheckGeometryButtonText), nameof(IsPrimaryButtonEnabled))]
+    private bool _isGeometryCheckRunning;
     [ObservableProperty] private bool _hasGeometryCheckStatus;
     [ObservableProperty] private double _geometryCheckPercent;
     [ObservableProperty] private bool _isGeometryCheckProgressVisible;
-    [ObservableProperty] private bool _hasGeometryCheckResults;
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(PrimaryButtonText), nameof(PrimaryButtonCommand), nameof(PrimaryButtonCommandParameter), nameof(IsPrimaryButtonEnabled))]
+    private bool _hasGeometryCheckResults;
     [ObservableProperty] private bool _hasGeometryCheckWarnings;
+    /// <summary>
+    /// Upload state drives five computed primary-button properties; when adding one that reads
+    /// this field, list it here as well, since nothing else notifies the view.
+    /// </summary>
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(PrimaryButtonText), nameof(PrimaryButtonCommand), nameof(PrimaryButtonCommandParameter), nameof(IsPrimaryButtonEnabled), nameof(ShowPrimaryButton))]
     private bool _isModelUploaded;
@@ -143,9 +159,16 @@ public sealed partial class MainViewModel : ObservableObject
     public ObservableCollection<string> GeometryCheckErrors { get; } = new();
     public ObservableCollection<string> GeometryCheckWarnings { get; } = new();
 
-    // Upload progress state
-    [ObservableProperty] private long _uploadBytesTransferred;
-    [ObservableProperty] private long _uploadTotalBytes;
+    /// <summary>
+    /// Transferred and total bytes are kept as separate raw counts; any percentage derived from
+    /// them must treat a zero total as the empty case.
+    /// </summary>
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(UploadProgressPercent), nameof(UploadProgressText))]
+    private long _uploadBytesTransferred;
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(UploadProgressPercent), nameof(UploadProgressText), nameof(IsUploadInProgress))]
+    private long _uploadTotalBytes;
 
     /// <summary>
     /// Example: 5242880 of 10485760 bytes gives 50. A zero total gives 0 instead of dividing by
@@ -181,10 +204,14 @@ public sealed partial class MainViewModel : ObservableObject
     [ObservableProperty] private string _feedbackType = "Bug";
     [ObservableProperty] private string _feedbackDescription = string.Empty;
     [ObservableProperty] private bool _feedbackAttachLogs = true;
-    [ObservableProperty] private FeedbackItem? _selectedFeedbackItem;
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(OffenseCount), nameof(HasZoomableOffenses), nameof(AreNavArrowsEnabled), nameof(OffenseLabel))]
+    private FeedbackItem? _selectedFeedbackItem;
 
     // Feedback preview toggle
-    [ObservableProperty] private bool _isFeedbackPreviewOn;
+    [ObservableProperty]
+    [NotifyPropertyChangedFor(nameof(FeedbackToggleTooltip))]
+    private bool _isFeedbackPreviewOn;
     public string FeedbackToggleTooltip => IsFeedbackPreviewOn ? "Hide feedback" : "Show feedback";
 
     // Zoom to offense state

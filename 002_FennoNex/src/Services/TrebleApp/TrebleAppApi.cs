@@ -5,32 +5,32 @@ using System.Text.Json;
 using Microsoft.Extensions.Logging;
 using FennoNex.Services.Authentication;
 
-namespace FennoNex.Services.ObnevikApp;
+namespace FennoNex.Services.TrebleApp;
 
 /// <summary>
 /// Typed client for the service API. Every helper builds an absolute URL from the trimmed base URL,
-/// throws ObnevikApiException on a non-success status, and disposes the response before returning.
+/// throws TrebleApiException on a non-success status, and disposes the response before returning.
 /// </summary>
-public class ObnevikAppApi : IObnevikAppApi
+public class TrebleAppApi : ITrebleAppApi
 {
 	private readonly System.Net.Http.HttpClient _httpClient;
 	private readonly string _baseUrl;
-	private readonly ILogger<ObnevikHttpRequestHandler>? _logger;
+	private readonly ILogger<TrebleHttpRequestHandler>? _logger;
 
 	private static readonly System.Text.Json.JsonSerializerOptions _jsonOptions =
 		new(System.Text.Json.JsonSerializerDefaults.Web);
 
-	public ObnevikAppApi(
+	public TrebleAppApi(
 		string baseUrl,
 		IAuthenticationService authService,
 		string pluginVersion,
-		ILogger<ObnevikHttpRequestHandler>? logger = null)
+		ILogger<TrebleHttpRequestHandler>? logger = null)
 	{
 		_baseUrl = baseUrl.TrimEnd('/');
 		_logger = logger;
 		// Every request, including those that opt out of authentication, passes through this
 		// handler before reaching the HttpClientHandler.
-		var handler = new ObnevikHttpRequestHandler(authService, logger)
+		var handler = new TrebleHttpRequestHandler(authService, logger)
 		{
 			InnerHandler = new System.Net.Http.HttpClientHandler(),
 		};
@@ -46,7 +46,7 @@ public class ObnevikAppApi : IObnevikAppApi
 	/// <summary>
 	/// Internal constructor for testing — allows injecting a custom HttpClient.
 	/// </summary>
-	internal ObnevikAppApi(System.Net.Http.HttpClient httpClient, string baseUrl)
+	internal TrebleAppApi(System.Net.Http.HttpClient httpClient, string baseUrl)
 	{
 		// This client is used as given, and no logger is set, so every _logger call in this class
 		// does nothing.
@@ -66,12 +66,12 @@ public class ObnevikAppApi : IObnevikAppApi
 			_logger?.LogWarning("API error: {StatusCode} for {Path} — {Body}",
 				(int)response.StatusCode, path,
 				content?.Length > 500 ? content.Substring(0, 500) : content);
-			throw new ObnevikApiException(response.StatusCode, content);
+			throw new TrebleApiException(response.StatusCode, content);
 		}
 	}
 
 	/// <summary>
-	/// Both a "null" JSON literal and malformed JSON become ObnevikApiException with status 500,
+	/// Both a "null" JSON literal and malformed JSON become TrebleApiException with status 500,
 	/// so callers handle one exception type. The real HTTP status appears only in the message.
 	/// </summary>
 	private T DeserializeOrThrow<T>(string json, string path, System.Net.HttpStatusCode responseStatusCode)
@@ -83,7 +83,7 @@ public class ObnevikAppApi : IObnevikAppApi
 			// own check.
 			if (deserialized == null)
 			{
-				throw new ObnevikApiException(System.Net.HttpStatusCode.InternalServerError, json,
+				throw new TrebleApiException(System.Net.HttpStatusCode.InternalServerError, json,
 					$"Empty JSON payload for '{path}' (HTTP {(int)responseStatusCode})");
 			}
 
@@ -91,7 +91,7 @@ public class ObnevikAppApi : IObnevikAppApi
 		}
 		catch (System.Text.Json.JsonException ex)
 		{
-			throw new ObnevikApiException(System.Net.HttpStatusCode.InternalServerError, json,
+			throw new TrebleApiException(System.Net.HttpStatusCode.InternalServerError, json,
 				$"Invalid JSON payload for '{path}' (HTTP {(int)responseStatusCode})", ex);
 		}
 	}
@@ -308,7 +308,7 @@ public class ObnevikAppApi : IObnevikAppApi
 
 	public async System.Threading.Tasks.Task<ModelDto?> CreateModelAsync(
 		Guid modelBaseId, string name, Guid documentReferenceId,
-		long obnevikGeometryZipId, string sourceModelSha256,
+		long trebleGeometryZipId, string sourceModelSha256,
 		string application, string applicationVersion,
 		long? thumbnailId, string pluginVersion,
 		long sourceGeometryZipId, string modelSha256)
@@ -320,7 +320,7 @@ public class ObnevikAppApi : IObnevikAppApi
 			ModelBaseId = modelBaseId,
 			ModelName = name,
 			ExternalIds = [documentReferenceId],
-			ModelUploadId = obnevikGeometryZipId,
+			ModelUploadId = trebleGeometryZipId,
 			SourceModelSha256 = Truncate(sourceModelSha256, 44),
 			Application = Truncate(application, 64),
 			ApplicationVersion = Truncate(applicationVersion, 64),
@@ -363,7 +363,7 @@ public class ObnevikAppApi : IObnevikAppApi
 			Content = new System.Net.Http.StringContent(string.Empty),
 		};
 		// This call skips authentication so the version check works without a signed-in user.
-		request.Options.Set(ObnevikHttpRequestHandler.SkipAuthenticationOption, true);
+		request.Options.Set(TrebleHttpRequestHandler.SkipAuthenticationOption, true);
 		var response = await _httpClient.SendAsync(request);
 		try
 		{
@@ -386,7 +386,7 @@ public class ObnevikAppApi : IObnevikAppApi
 		{
 			Content = new System.Net.Http.StringContent(string.Empty),
 		};
-		request.Options.Set(ObnevikHttpRequestHandler.SkipAuthenticationOption, true);
+		request.Options.Set(TrebleHttpRequestHandler.SkipAuthenticationOption, true);
 		var response = await _httpClient.SendAsync(request);
 		try
 		{
@@ -449,7 +449,7 @@ public class ObnevikAppApi : IObnevikAppApi
 	{
 		// Feedback URL is a presigned URL — skip auth handling since it has its own signature
 		using var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Get, feedbackUrl);
-		request.Options.Set(ObnevikHttpRequestHandler.SkipAuthenticationOption, true);
+		request.Options.Set(TrebleHttpRequestHandler.SkipAuthenticationOption, true);
 		var response = await _httpClient.SendAsync(request);
 		try
 		{

@@ -1,4 +1,4 @@
-namespace FennoNex.Services.ObnevikApp;
+namespace FennoNex.Services.TrebleApp;
 
 /// <summary>
 /// Account record sent to CreateUser and read back from lookups by Auth0 id.
