@@ -100,12 +100,8 @@ public sealed class RhinoDoc : IDisposable
     return doc;
   }
 
-  public bool SaveAs(string filePath)
-  {
-    if (!ModelFile.Write(this, filePath, true)) return false;
-    Path = System.IO.Path.GetFullPath(filePath);
-    return true;
-  }
+  /// <summary>Writes the document to a file; the document keeps its own path.</summary>
+  public bool SaveAs(string filePath) => ModelFile.Write(this, filePath, true);
 
   public bool Save() => !string.IsNullOrEmpty(Path) && ModelFile.Write(this, Path, true);
 
