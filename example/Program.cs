@@ -6,6 +6,7 @@ using FennoNex.ViewModel;
 using Rhino;
 using Rhino.PlugIns;
 
+FennoNex.Stubs.WpfMetadata.Register();
 if (PlugIn.LoadPlugIn(typeof(FennoNexPlugin)) is null)
   return 1;
 var doc = args.Length > 0 ? RhinoDoc.Open(args[0], out _) : RhinoDoc.Create(null);

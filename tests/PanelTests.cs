@@ -14,7 +14,7 @@ namespace FennoNex.Tests;
 [Collection("Plugin")]
 public class PanelTests(PluginFixture fixture)
 {
-  bool ServerPrinted(string text) => fixture.ServerLines.ToList().Any(l => l.Contains(text));
+  Task ServerPrinted(string text) => Until(() => fixture.ServerLines.Any(l => l.Contains(text)));
 
   [Fact]
   public async Task InitReadsTheDocumentsMetadataAndGeometry()
@@ -32,7 +32,7 @@ public class PanelTests(PluginFixture fixture)
   {
     var vm = await SignedInViewModel();
     await vm.ResendEmailVerificationCommand.ExecuteAsync(null);
-    Assert.True(ServerPrinted("Verification e-mail sent again"));
+    await ServerPrinted("Verification e-mail sent again");
   }
 
   [Fact]
@@ -44,7 +44,7 @@ public class PanelTests(PluginFixture fixture)
     await vm.LogoutCommand.ExecuteAsync(null);
     Assert.False(vm.IsAuthenticated);
     Assert.False(File.Exists(cache));
-    Assert.True(ServerPrinted("/v2/logout"));
+    await ServerPrinted("/v2/logout");
   }
 
   [Fact]
@@ -122,7 +122,7 @@ public class PanelTests(PluginFixture fixture)
     await vm.CheckGeometryCommand.ExecuteAsync(null);
     Assert.Equal("Geometry check cancelled.", vm.GeometryCheckStatus);
     Assert.False(vm.HasGeometryCheckResults);
-    Assert.True(ServerPrinted("CancelGeometryCheckTask"));
+    await ServerPrinted("CancelGeometryCheckTask");
   }
 
   [Fact]
@@ -137,7 +137,7 @@ public class PanelTests(PluginFixture fixture)
     Assert.Equal("Open in Treble", vm.PrimaryButtonText);
 
     vm.PrimaryButtonCommand!.Execute(vm.PrimaryButtonCommandParameter);
-    await Until(() => ServerPrinted($"/editor?mid={vm.SelectedModel.Id} -> 200"));
+    await ServerPrinted($"/editor?mid={vm.SelectedModel.Id} -> 200");
   }
 
   [Fact]
@@ -237,7 +237,8 @@ public class PanelTests(PluginFixture fixture)
     vm.FeedbackDescription = "The panel froze";
     await vm.SubmitFeedbackCommand.ExecuteAsync(null);
     Assert.False(vm.IsFeedbackDialogOpen);
-    Assert.Matches("\"The panel froze\".*fileUploadId=\\d+", fixture.ServerLines.Last(l => l.StartsWith("Issue report")));
+    await ServerPrinted("\"The panel froze\"");
+    Assert.Matches("fileUploadId=\\d+", fixture.ServerLines.Last(l => l.StartsWith("Issue report")));
   }
 
   [Fact]
@@ -259,6 +260,7 @@ public class PanelTests(PluginFixture fixture)
     var doc = DocumentWithGeometry();
     await Util.SendIssueReport(doc, new InvalidOperationException("Export failed"),
       new IssueReportDialogVM { Description = "While exporting", UploadModelFile = true });
-    Assert.Matches("\"While exporting\" error=\"Export failed\" fileUploadId=\\d+", fixture.ServerLines.Last(l => l.StartsWith("Issue report")));
+    await ServerPrinted("\"While exporting\" error=\"Export failed\"");
+    Assert.Matches("fileUploadId=\\d+", fixture.ServerLines.Last(l => l.StartsWith("Issue report")));
   }
 }

@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using FennoNex.Services.GeometryCheck;
+using Rhino;
 using Rhino.PlugIns;
 
 namespace FennoNex.Tests;
@@ -28,7 +29,7 @@ public sealed class PluginFixture : IDisposable
       WorkingDirectory = Path.GetDirectoryName(serverDll)!,
       RedirectStandardOutput = true,
     })!;
-    _server.OutputDataReceived += (_, e) => ServerLines.Add(e.Data ?? "");
+    _server.OutputDataReceived += (_, e) => ServerLines.Enqueue(e.Data ?? "");
     _server.BeginOutputReadLine();
     using var http = new HttpClient();
     for (int i = 0; ; i++)
@@ -44,18 +45,28 @@ public sealed class PluginFixture : IDisposable
       }
     }
 
+    FennoNex.Stubs.WpfMetadata.Register();
+    if (_server.HasExited)
+      throw new InvalidOperationException("The stand-in server did not start; is port 5077 taken?");
     GeometryCheckService.PollInterval = TimeSpan.FromMilliseconds(50);
     PlugIn.LoadPlugIn(typeof(FennoNexPlugin));
+    RhinoDoc.Create(null);
   }
 
   /// <summary>What the server printed, a line a request.</summary>
-  public List<string> ServerLines { get; } = new();
+  public System.Collections.Concurrent.ConcurrentQueue<string> ServerLines { get; } = new();
 
   public void Dispose()
   {
-    PlugIn.ShutdownPlugIns();
-    _server.Kill();
-    _server.WaitForExit();
+    try
+    {
+      PlugIn.ShutdownPlugIns();
+    }
+    finally
+    {
+      _server.Kill();
+      _server.WaitForExit();
+    }
   }
 }
 

@@ -1,4 +1,7 @@
+using System.Security.Cryptography;
+using System.Text;
 using FennoNex.Config.Logging;
+using FennoNex.Services.Authentication;
 using FennoNex.Services.RhinoAbstractions;
 using FennoNex.ViewModel;
 using Rhino;
@@ -51,15 +54,22 @@ public class PluginTests(PluginFixture fixture)
   }
 
   [Fact]
-  public async Task ShutdownStopsHostAndTheNextStartRestoresTheSession()
+  public async Task ShutdownStopsHostAndTheNextStartRestoresTheSessionRefreshingAnExpiredToken()
   {
     await SignedInViewModel();
     PlugIn.ShutdownPlugIns();
     Assert.Throws<InvalidOperationException>(() => Host.GetService<IDialogService>());
 
+    var cache = Path.Combine(Environment.GetEnvironmentVariable("XDG_DATA_HOME")!, "FennoNexdev", "token.dat");
+    var tokens = AuthTokenStore.FromJson(Encoding.UTF8.GetString(ProtectedData.Unprotect(File.ReadAllBytes(cache), null, DataProtectionScope.CurrentUser)))!;
+    tokens.AccessTokenExpiry = DateTimeOffset.UtcNow.AddMinutes(-1);
+    File.WriteAllBytes(cache, ProtectedData.Protect(Encoding.UTF8.GetBytes(tokens.ToJson()), null, DataProtectionScope.CurrentUser));
+    int before = fixture.ServerLines.Count;
+
     Assert.NotNull(PlugIn.LoadPlugIn(typeof(FennoNexPlugin)));
     var vm = new MainViewModel();
     await vm.Init();
     Assert.True(vm.IsAuthenticated);
+    await Until(() => fixture.ServerLines.Skip(before).Any(l => l.StartsWith("POST /oauth/token")));
   }
 }

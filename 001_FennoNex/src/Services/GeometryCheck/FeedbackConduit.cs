@@ -185,7 +185,7 @@ public class FeedbackConduit : DisplayConduit
                         {
                             // Non-numeric coordinates are skipped rather than rejected, so the
                             // remaining numbers shift into X, Y and Z.
-                            if (coordNumElem.TryGetDouble(out double num))
+                            if (coordNumElem.ValueKind == JsonValueKind.Number && coordNumElem.TryGetDouble(out double num))
                                 coords.Add(num);
                         }
                         // Vertices with fewer than three numbers are dropped; any numbers past the
