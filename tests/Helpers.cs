@@ -40,6 +40,17 @@ static class Helpers
 
 static class Dialogs
 {
+  /// <summary>A signed-in panel on a new document whose box has been checked and uploaded as a new model.</summary>
+  public static async Task<(MainViewModel, RhinoDoc)> UploadedModel(PluginFixture fixture, string name)
+  {
+    var vm = await Helpers.SignedInViewModel();
+    var doc = Helpers.DocumentWithGeometry();
+    vm.OnDocumentChanged();
+    await vm.CheckGeometryCommand.ExecuteAsync(null);
+    await vm.UploadAsNewModel(fixture, name);
+    return (vm, doc);
+  }
+
   /// <summary>Goes through the upload dialog as a user would: a new project, a new space, a name.</summary>
   public static async Task UploadAsNewModel(this MainViewModel vm, PluginFixture fixture, string name)
   {

@@ -143,11 +143,7 @@ public class PanelTests(PluginFixture fixture)
   [Fact]
   public async Task UpdateAddsARevisionOnlyWhenTheGeometryChanged()
   {
-    var vm = await SignedInViewModel();
-    var doc = DocumentWithGeometry();
-    vm.OnDocumentChanged();
-    await vm.CheckGeometryCommand.ExecuteAsync(null);
-    await vm.UploadAsNewModel(fixture, "Studio");
+    var (vm, doc) = await Dialogs.UploadedModel(fixture, "Studio");
     var first = vm.SelectedModel.Id;
     var api = Host.GetService<ITrebleAppApi>();
 
@@ -164,12 +160,8 @@ public class PanelTests(PluginFixture fixture)
   [Fact]
   public async Task FetchCopiesTheModelsGeometryScaledToTheDocumentsUnits()
   {
-    var vm = await SignedInViewModel();
-    var source = DocumentWithGeometry();
+    var (vm, source) = await Dialogs.UploadedModel(fixture, "Foyer");
     var sourceId = source.Objects.Single().Id;
-    vm.OnDocumentChanged();
-    await vm.CheckGeometryCommand.ExecuteAsync(null);
-    await vm.UploadAsNewModel(fixture, "Foyer");
     var model = vm.SelectedModel;
 
     var doc = DocumentWithGeometry(units: UnitSystem.Millimeters);
@@ -191,11 +183,7 @@ public class PanelTests(PluginFixture fixture)
   [Fact]
   public async Task RefreshLoadsTheDocumentsLinkedModel()
   {
-    var vm = await SignedInViewModel();
-    var doc = DocumentWithGeometry();
-    vm.OnDocumentChanged();
-    await vm.CheckGeometryCommand.ExecuteAsync(null);
-    await vm.UploadAsNewModel(fixture, "Atrium");
+    var (vm, doc) = await Dialogs.UploadedModel(fixture, "Atrium");
     RhinoUtil.SetDocumentModelId(doc, vm.SelectedModel.Id);
 
     var panel = new MainViewModel();
