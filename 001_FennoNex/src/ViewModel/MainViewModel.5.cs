@@ -15,12 +15,9 @@ namespace FennoNex.ViewModel;
 
 public sealed partial class MainViewModel : ObservableObject
 {
-    // ── Dialog properties ────────────────────────────────────────────────
+    // ── Dialog hooks ─────────────────────────────────────────────────────
 
     // --- Uploading ---
-
-
-
 
     partial void OnUploadDialogSelectedProjectChanged(ProjectDto value)
     {
@@ -30,16 +27,7 @@ public sealed partial class MainViewModel : ObservableObject
         LoadUploadDialogSpaces(version).SafeFireAndForget(e => _log.LogError(e, "LoadUploadDialogSpaces failed"));
     }
 
-
-
-
-
     // --- Fetching ---
-
-
-
-
-
 
     partial void OnFetchDialogSelectedProjectChanged(ProjectDto? value)
     {
@@ -49,24 +37,7 @@ public sealed partial class MainViewModel : ObservableObject
         LoadFetchDialogSpaces(version).SafeFireAndForget(e => _log.LogError(e, "LoadFetchDialogSpaces failed"));
     }
 
-
-
-
-    // --- Creating Projects ---
-
-
-
-
-
-    // --- Creating Spaces ---
-
-
-
-
-
-
     // ── Trebleshot state ──────────────────────────────────────────────────
-
 
     /// <summary>
     /// The primary button's text, command and parameter all depend on this flag, so all three are
@@ -87,7 +58,6 @@ public sealed partial class MainViewModel : ObservableObject
 
     // ---- GeometryCheck ----
 
-
     /// <summary>
     /// The running flag changes what the primary button shows, whether it is enabled and whether it
     /// is visible, along with the check button itself. Every dependent property is raised here.
@@ -102,7 +72,6 @@ public sealed partial class MainViewModel : ObservableObject
         OnPropertyChanged(nameof(IsPrimaryButtonEnabled));
         OnPropertyChanged(nameof(ShowPrimaryButton));
     }
-
 
     partial void OnHasGeometryCheckResultsChanged(bool value)
     {
@@ -123,7 +92,6 @@ public sealed partial class MainViewModel : ObservableObject
         OnPropertyChanged(nameof(UploadProgressPercent));
         OnPropertyChanged(nameof(UploadProgressText));
     }
-
 
     /// <summary>
     /// A change in the total also changes IsUploadInProgress, which is raised here along with the
@@ -194,7 +162,6 @@ public sealed partial class MainViewModel : ObservableObject
             }
         }
     }
-
 
     /// <summary>
     /// Toggling the preview rebuilds the conduit in both directions, so switching it off also goes
