@@ -1,4 +1,4 @@
-using System.Drawing;
+using System.Net;
 using FennoNex.Dialogs;
 using FennoNex.Services.GeometryCheck;
 using FennoNex.Services.TrebleApp;
@@ -45,6 +45,10 @@ public class PanelTests(PluginFixture fixture)
     Assert.False(vm.IsAuthenticated);
     Assert.False(File.Exists(cache));
     await ServerPrinted("/v2/logout");
+
+    var api = Host.GetService<ITrebleAppApi>();
+    Assert.Equal(HttpStatusCode.Unauthorized, (await Assert.ThrowsAsync<TrebleApiException>(() => api.GetProjectsAsync())).StatusCode);
+    Assert.Equal("1.0.0", (await api.GetMinSupportedVersionAsync()).Value);
   }
 
   [Fact]
