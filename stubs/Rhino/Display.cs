@@ -67,7 +67,6 @@ public class RhinoView
     {
       var boxArgs = new CalculateBoundingBoxEventArgs();
       conduit.RunCalculateBoundingBox(boxArgs);
-      pipeline.BoundingBox = boxArgs.BoundingBox;
       conduit.RunDrawOverlay(new DrawEventArgs(pipeline, MainViewport));
     }
     DisplayPipeline = pipeline;
@@ -81,8 +80,6 @@ public class DisplayPipeline
 {
   /// <summary>The lines drawn, with their colour and thickness.</summary>
   public List<(Line Line, Color Color, int Thickness)> Lines { get; } = new();
-
-  public BoundingBox BoundingBox { get; internal set; } = BoundingBox.Unset;
 
   public void DrawLine(Line line, Color color, int thickness) => Lines.Add((line, color, thickness));
 }

@@ -118,7 +118,6 @@ namespace Rhino.DocObjects
   {
     internal RhinoObjectEventArgs(RhinoObject obj) => TheObject = obj;
     public RhinoObject TheObject { get; }
-    public Guid ObjectId => TheObject.Id;
   }
 
   public class RhinoReplaceObjectEventArgs : EventArgs
@@ -130,7 +129,6 @@ namespace Rhino.DocObjects
     }
     public RhinoObject OldRhinoObject { get; }
     public RhinoObject NewRhinoObject { get; }
-    public Guid ObjectId => NewRhinoObject.Id;
   }
 
   public class RhinoModifyObjectAttributesEventArgs : EventArgs

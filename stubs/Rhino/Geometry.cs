@@ -16,7 +16,6 @@ public struct Point3d
   public double Y { get; set; }
   public double Z { get; set; }
   public static Point3d Unset => new(double.NaN, double.NaN, double.NaN);
-  public static Point3d Origin => new(0, 0, 0);
   public bool IsValid => double.IsFinite(X) && double.IsFinite(Y) && double.IsFinite(Z);
   public double DistanceToSquared(Point3d other) => (this - other).SquareLength;
   public double DistanceTo(Point3d other) => (this - other).Length;

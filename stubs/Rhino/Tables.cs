@@ -135,8 +135,6 @@ public sealed class ObjectTable : IEnumerable<RhinoObject>
 
   public Guid AddMesh(Mesh mesh, ObjectAttributes? attributes) => Add(mesh, attributes);
 
-  public Guid AddBrep(Brep brep, ObjectAttributes? attributes) => Add(brep, attributes);
-
   public RhinoObject? FindId(Guid id) => _objects.FirstOrDefault(o => o.Id == id);
 
   public RhinoObject[] FindByLayer(Layer layer) => _objects.Where(o => o.Attributes.LayerIndex == layer.Index).ToArray();
@@ -186,7 +184,7 @@ public sealed class ObjectTable : IEnumerable<RhinoObject>
   IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
 
-public sealed class ViewTable : IEnumerable<RhinoView>
+public sealed class ViewTable
 {
   readonly List<RhinoView> _views;
 
@@ -204,16 +202,11 @@ public sealed class ViewTable : IEnumerable<RhinoView>
   {
     foreach (var view in _views) view.Redraw();
   }
-
-  public IEnumerator<RhinoView> GetEnumerator() => _views.GetEnumerator();
-  IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 }
 
 public sealed class StringTable
 {
   internal readonly Dictionary<string, string> Values = new();
-
-  public int Count => Values.Count;
 
   public string? GetValue(string key) => Values.TryGetValue(key, out var value) ? value : null;
 
