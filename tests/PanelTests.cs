@@ -70,7 +70,7 @@ public class PanelTests(PluginFixture fixture)
   public async Task CheckGeometryUploadsAndShowsTheServicesVerdict()
   {
     var vm = await SignedInViewModel();
-    DocumentWithGeometry();
+    var doc = DocumentWithGeometry();
     vm.OnDocumentChanged();
     var statuses = new List<string>();
     vm.PropertyChanged += (_, e) => { if (e.PropertyName == nameof(vm.GeometryCheckStatus)) lock (statuses) statuses.Add(vm.GeometryCheckStatus); };
@@ -79,6 +79,7 @@ public class PanelTests(PluginFixture fixture)
     Assert.Equal("Geometry check passed with no issues.", vm.GeometryCheckSummary);
     Assert.Empty(vm.FeedbackItems);
     Assert.Equal("Upload geometry", vm.PrimaryButtonText);
+    Assert.Empty(doc.Path);
     await Until(() => { lock (statuses) return statuses.Contains("Reading geometry..."); });
   }
 
@@ -254,5 +255,6 @@ public class PanelTests(PluginFixture fixture)
       new IssueReportDialogVM { Description = "While exporting", UploadModelFile = true });
     await ServerPrinted("\"While exporting\" error=\"Export failed\"");
     Assert.Matches("fileUploadId=\\d+", fixture.ServerLines.Last(l => l.StartsWith("Issue report")));
+    Assert.Empty(doc.Path);
   }
 }

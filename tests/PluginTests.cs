@@ -45,7 +45,7 @@ public class PluginTests(PluginFixture fixture)
     var tagged = DocumentWithGeometry();
     var id = RhinoUtil.GetTrebleReferenceId(tagged);
     var folder = Directory.CreateTempSubdirectory().FullName;
-    tagged.SaveAs(Path.Combine(folder, "tagged.3dm"));
+    RhinoUtil.TryWrite3dmFile(tagged, Path.Combine(folder, "tagged.3dm"));
     var untagged = RhinoDoc.CreateHeadless(null);
     untagged.SaveAs(Path.Combine(folder, "untagged.3dm"));
 

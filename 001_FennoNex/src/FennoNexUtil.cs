@@ -477,9 +477,9 @@ namespace FennoNex
             {
                 var tempDocPath = Path.Combine(tempFolder, $"{Guid.NewGuid()}.3dm");
 
-                // The source document is saved to a temporary file and reopened headless, so
-                // rescaling never modifies the user's open model.
-                doc.SaveAs(tempDocPath);
+                // The source document is written to a temporary file and reopened headless, so
+                // rescaling never modifies the user's open model, which keeps its own path.
+                TryWrite3dmFile(doc, tempDocPath);
                 using (var headlessDoc = RhinoDoc.OpenHeadless(tempDocPath))
                 {
                     if (headlessDoc.GetUnitSystemName(true, true, true, true) != "m")
@@ -521,7 +521,7 @@ namespace FennoNex
                     if (failedCopyIds.Any())
                     {
                         // Failed IDs are looked up in the original doc. This relies on
-                        // CopyLayerRecursive keeping each object's ID and on SaveAs and
+                        // CopyLayerRecursive keeping each object's ID and on Write3dmFile and
                         // OpenHeadless preserving those IDs.
                         RhinoUtil.SelectObjects(doc, failedCopyIds);
                         Rhino.UI.Dialogs.ShowMessage("Some parts of the geometry could not be copied.\n These objects have been selected.", "", ShowMessageButton.OK, ShowMessageIcon.Error);

@@ -185,7 +185,7 @@ public class Util
         // An unsaved document has no name, so a random Guid file name keeps temp files apart.
         var fileName = string.IsNullOrWhiteSpace(doc.Name) ? $"{Guid.NewGuid()}.3dm" : doc.Name;
         var filePath = Path.Combine(userFolder, fileName);
-        doc.SaveAs(filePath);
+        RhinoUtil.TryWrite3dmFile(doc, filePath);
 
         var zipFileName = "model.zip";
         var zipFilePath = Path.Combine(userFolder, zipFileName);

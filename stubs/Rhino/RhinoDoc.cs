@@ -100,8 +100,13 @@ public sealed class RhinoDoc : IDisposable
     return doc;
   }
 
-  /// <summary>Writes the document to a file; the document keeps its own path.</summary>
-  public bool SaveAs(string filePath) => ModelFile.Write(this, filePath, true);
+  /// <summary>Writes the document to a file that then becomes its own, as File Save As does.</summary>
+  public bool SaveAs(string filePath)
+  {
+    if (!ModelFile.Write(this, filePath, true)) return false;
+    Path = System.IO.Path.GetFullPath(filePath);
+    return true;
+  }
 
   public bool Save() => !string.IsNullOrEmpty(Path) && ModelFile.Write(this, Path, true);
 
