@@ -153,6 +153,18 @@ public class RuleTests
   }
 
   [Fact]
+  public void DocumentModelIdIsStoredOnTheTrebleRootLayer()
+  {
+    var doc = RhinoDoc.CreateHeadless(null);
+    doc.Layers.Add(new Rhino.DocObjects.Layer { Name = "Walls" });
+    Assert.Null(RhinoUtil.GetTrebleUserData(doc));
+    var id = Guid.NewGuid();
+    RhinoUtil.SetDocumentModelId(doc, id);
+    Assert.True(doc.Layers.FindByFullPath(TreblePaths.TrebleRoot, -1) >= 0);
+    Assert.Equal(id, RhinoUtil.GetDocumentModelId(doc));
+  }
+
+  [Fact]
   public void UnitsConvertAndMapToUnitsNetNames()
   {
     Assert.Equal(1.5, UnitConverter.Convert(1500, UnitSystem.Millimeters, UnitSystem.Meters), 9);

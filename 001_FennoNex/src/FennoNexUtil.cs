@@ -133,9 +133,8 @@ namespace FennoNex
 
         public static TrebleUserData GetTrebleUserData(RhinoDoc doc)
         {
-            // GetLayer with createIfMissing false returns index -1 for a missing root layer; this
-            // lookup does not check for that before reading UserData.
-            return GetLayer(doc, TreblePaths.TrebleRoot, false).UserData.Find(typeof(TrebleUserData)) as TrebleUserData;
+            // GetLayer with createIfMissing false returns null for a missing root layer.
+            return GetLayer(doc, TreblePaths.TrebleRoot, false)?.UserData.Find(typeof(TrebleUserData)) as TrebleUserData;
         }
 
         internal static void AddTrebleUserData(RhinoDoc doc, TrebleUserData userData)
@@ -149,7 +148,7 @@ namespace FennoNex
         public static Layer GetLayer(RhinoDoc doc, string layerPath, bool createIfMissing = true)
         {
             var index = GetLayerIndex(doc, layerPath, createIfMissing);
-            return doc.Layers[index];
+            return doc.Layers.FindIndex(index);
         }
 
         public static int GetLayerIndex(RhinoDoc doc, string layerPath, bool createIfMissing = true)
@@ -270,7 +269,7 @@ namespace FennoNex
         {
             if (doc is RhinoDoc)
             {
-                GetLayer(doc, TreblePaths.TrebleRoot, false).SetUserString(key, value);
+                GetLayer(doc, TreblePaths.TrebleRoot).SetUserString(key, value);
             }
         }
 

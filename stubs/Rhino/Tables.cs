@@ -33,7 +33,8 @@ public sealed class LayerTable : IEnumerable<Layer>
 
   public RhinoDoc Document { get; }
   public int Count => _layers.Count;
-  public Layer this[int index] => _layers[index];
+  /// <summary>As in Rhino, an index out of range gives the current layer.</summary>
+  public Layer this[int index] => index >= 0 && index < _layers.Count ? _layers[index] : CurrentLayer;
   public Layer CurrentLayer
   {
     get
