@@ -118,6 +118,20 @@ public class ViewModelRuleTests
     Assert.False(vm.HasGeometryCheckResults);
   }
 
+  [Fact]
+  public async Task ACheckOfUnchangedGeometryKeepsThePreviousResults()
+  {
+    var vm = ViewModel();
+    vm.HasTrebleMetadata = true;
+    vm.HasTrebleGeometry = true;
+    vm.SelectedModel = new ModelDto { ModelUploadId = 7 };
+    vm.SetLastCheckedGeometryHash("h1");
+    vm.GeometryCheckWarnings.Add("small_edges");
+    await vm.CheckGeometryCommand.ExecuteAsync(null);
+    Assert.Equal("Geometry unchanged, using previous check results.", vm.GeometryCheckStatus);
+    Assert.Equal(["small_edges"], vm.GeometryCheckWarnings);
+  }
+
   static string Token(params Claim[] claims) =>
     new JwtSecurityTokenHandler().WriteToken(new JwtSecurityToken("test", "test", [new Claim("sub", "auth0|1"), .. claims], null, DateTime.UtcNow.AddHours(1)));
 

@@ -52,11 +52,6 @@ namespace FennoNex.ViewModel
             IsGeometryCheckProgressVisible = false;
             GeometryCheckPercent = 0;
             IsFeedbackPreviewOn = false;
-            FeedbackItems.Clear();
-            SelectedFeedbackItem = null;
-
-            GeometryCheckErrors.Clear();
-            GeometryCheckWarnings.Clear();
 
             string? tempFolder = null;
             try
@@ -75,6 +70,12 @@ namespace FennoNex.ViewModel
                         // the running flags; tempFolder is still null here.
                         return;
                     }
+
+                    FeedbackItems.Clear();
+                    SelectedFeedbackItem = null;
+
+                    GeometryCheckErrors.Clear();
+                    GeometryCheckWarnings.Clear();
 
                     GeometryCheckStatus = "Exporting geometry...";
                     tempFolder = IOUtil.GetTempFolder();
