@@ -35,7 +35,6 @@ namespace FennoNex
         public MainPanel()
         {
             InitializeComponent();
-            SystemEvents.PowerModeChanged += OnPowerModeChanged;
         }
 
         private void UserControl_Loaded(object sender, RoutedEventArgs e)
@@ -43,6 +42,7 @@ namespace FennoNex
             try
             {
                 SubscribeToGeometryEvents();
+                SystemEvents.PowerModeChanged += OnPowerModeChanged;
 
                 // Init runs only on the first Load. Later reloads, for example when the panel is
                 // re-docked, only re-render from the current document.
@@ -69,6 +69,7 @@ namespace FennoNex
             // Events are dropped on Unload and re-added on the next Load; the _eventsSubscribed
             // flag keeps this from attaching handlers twice.
             UnsubscribeFromGeometryEvents();
+            SystemEvents.PowerModeChanged -= OnPowerModeChanged;
 
             // Cancel any pending debounced check
             _geometryChangeCts?.Cancel();
@@ -281,8 +282,8 @@ namespace FennoNex
             ListView listView = (sender) as ListView;
             GridView gridView = (listView.View) as GridView;
 
-            // Column 0 takes the width left after the scrollbar and the other columns. The result
-            // can be negative when the list is narrow.
+            // Column 0 takes the width left after the scrollbar and the other columns, and none
+            // when the list is narrower than those.
             var workingWidth = listView.ActualWidth - SystemParameters.VerticalScrollBarWidth;
 
             for (int i = 1; i < gridView.Columns.Count; i++)
@@ -290,7 +291,7 @@ namespace FennoNex
                 workingWidth -= gridView.Columns[i].ActualWidth;
             }
 
-            gridView.Columns[0].Width = workingWidth;
+            gridView.Columns[0].Width = Math.Max(0, workingWidth);
         }
     }
 }

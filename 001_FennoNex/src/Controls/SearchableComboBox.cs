@@ -355,6 +355,8 @@ namespace FennoNex.Controls
 
 		private void EnsureCollectionView()
 		{
+			if (_view != null)
+				_view.Filter = null;
 			if (ItemsSource == null)
 			{
 				_view = null;
@@ -643,7 +645,8 @@ namespace FennoNex.Controls
 		}
 
 		/// <summary>
-		/// Works on a snapshot of the filtered view with nulls removed. With nothing pending, the
+		/// Works on a snapshot of the filtered view with nulls and the collapsed selected row
+		/// removed. With nothing pending, the
 		/// first press selects the last committed item (or row 0) instead of moving. After that it
 		/// wraps around: Up from 0 with 5 rows gives 4, Down from 4 gives 0.
 		/// </summary>
@@ -653,7 +656,7 @@ namespace FennoNex.Controls
 
 			var list = new List<object>();
 			foreach (var o in _view)
-				if (o != null) list.Add(o);
+				if (o != null && !(_selectedItemFilteredOut && o == SelectedItem)) list.Add(o);
 
 			if (list.Count == 0)
 			{
