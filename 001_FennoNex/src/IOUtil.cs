@@ -105,9 +105,8 @@ public class IOUtil
     {
         try
         {
-            // Only reading the ACL is tried; true means the ACL was readable, not that a write was
-            // attempted.
-            var directorySecurity = new DirectoryInfo(folderPath).GetAccessControl();
+            // A file is created and removed at once, so true means a write really succeeded.
+            using (File.Create(Path.Combine(folderPath, Path.GetRandomFileName()), 1, FileOptions.DeleteOnClose)) { }
             return true;
         }
         catch (UnauthorizedAccessException)
