@@ -748,7 +748,7 @@ namespace FennoNex
                 // exception occurs part-way through, the view and selection are not restored.
                 view.MainViewport.Size = size;
                 view.MainViewport.ZoomExtents();
-                var bmp = view.CaptureToBitmap(size, false, false, false);
+                using var bmp = view.CaptureToBitmap(size, false, false, false);
                 bmp.Save(thumbnailPath);
                 view.MainViewport.SetCameraLocation(camLocation, false);
                 view.MainViewport.SetCameraDirection(camDirection, false);

@@ -531,11 +531,11 @@ namespace FennoNex.ViewModel
                         _dialogService.ShowError("Login procedure failed unexpectedly. Please try again later.", "");
 
                         Logout().SafeFireAndForget((Exception ex) => _log.LogError(ex, "{Method} failed", nameof(Logout)));
+                        return;
                     }
 
                     // Fire-and-forget so login completion does not wait on network loads; failures
-                    // are only logged. It also runs after the catch below, while the logout is
-                    // still in progress.
+                    // are only logged.
                     RefreshData().SafeFireAndForget(ex => _log.LogError(ex, "{Method} failed", nameof(RefreshData)));
                 }
                 finally

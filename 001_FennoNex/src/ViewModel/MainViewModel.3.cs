@@ -59,22 +59,27 @@ public sealed partial class MainViewModel : ObservableObject
                             string tempPath = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
                             File.Copy(logFile.FullName, tempPath, overwrite: true);
 
-                            var user = _userContext.CurrentUser;
-                            if (user is not null)
+                            try
                             {
-                                var uploadResult = await _binaryStoreApi.UploadFileForUserAsync(
-                                    user.Id.ToString(), logFile.Name, tempPath);
-                                // The upload id arrives as a string; a missing or non-numeric id
-                                // leaves the report without an attachment rather than failing.
-                                if (uploadResult?.id is not null && long.TryParse(uploadResult.id, out long parsedId))
+                                var user = _userContext.CurrentUser;
+                                if (user is not null)
                                 {
-                                    fileUploadId = parsedId;
+                                    var uploadResult = await _binaryStoreApi.UploadFileForUserAsync(
+                                        user.Id.ToString(), logFile.Name, tempPath);
+                                    // The upload id arrives as a string; a missing or non-numeric id
+                                    // leaves the report without an attachment rather than failing.
+                                    if (uploadResult?.id is not null && long.TryParse(uploadResult.id, out long parsedId))
+                                    {
+                                        fileUploadId = parsedId;
+                                    }
                                 }
                             }
-
-                            // Not reached if the copy succeeds but the upload throws, so the temp
-                            // copy is left behind in that case.
-                            File.Delete(tempPath);
+                            finally
+                            {
+                                // Also runs when the upload throws, so the temp copy is never left
+                                // behind.
+                                File.Delete(tempPath);
+                            }
                         }
                     }
                 }

@@ -13,6 +13,7 @@ namespace FennoNex.Services.Authentication;
 public class Auth0AuthenticationService : IAuthenticationService, IDisposable
 {
     private Auth0Client? _auth0Client;
+    private int _auth0ClientPort;
     private readonly ILogger<Auth0AuthenticationService> _logger;
     private readonly IBrowser _browser;
     private readonly string TokenFilePath;
@@ -140,7 +141,7 @@ public class Auth0AuthenticationService : IAuthenticationService, IDisposable
     {
         // The client is reused only if it was built for this same port, because the redirect URIs
         // are fixed at construction.
-        if (_auth0Client != null && _port == port)
+        if (_auth0Client != null && _auth0ClientPort == port)
             return _auth0Client;
 
         _auth0Client = null;
@@ -155,6 +156,7 @@ public class Auth0AuthenticationService : IAuthenticationService, IDisposable
         };
 
         _auth0Client = new Auth0Client(options);
+        _auth0ClientPort = port;
         return _auth0Client;
     }
 
