@@ -646,9 +646,9 @@ namespace FennoNex.Controls
 
 		/// <summary>
 		/// Works on a snapshot of the filtered view with nulls and the collapsed selected row
-		/// removed. With nothing pending, the
-		/// first press selects the last committed item (or row 0) instead of moving. After that it
-		/// wraps around: Up from 0 with 5 rows gives 4, Down from 4 gives 0.
+		/// removed. With nothing pending, the first press selects the last committed item (or
+		/// row 0) instead of moving. After that it wraps around: Up from 0 with 5 rows gives 4,
+		/// Down from 4 gives 0.
 		/// </summary>
 		private void MovePending(int delta)
 		{
