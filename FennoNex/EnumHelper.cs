@@ -17,7 +17,7 @@ namespace FennoNex
             var attributes = (DescriptionAttribute[])value.GetType().GetField(value.ToString())
                 .GetCustomAttributes(typeof(DescriptionAttribute), false);
             if (attributes.Any())
-                return (attributes.First() as DescriptionAttribute).Description;
+                return attributes.First().Description;
 
             TextInfo info = CultureInfo.CurrentCulture.TextInfo;
             // Lower-casing first is needed because ToTitleCase leaves all-caps words unchanged.

@@ -25,7 +25,7 @@ namespace FennoNex
     /// </summary>
     public static class RhinoUserStringIds
     {
-        public static readonly string TrebleMaterialId = $"NorviBex.MaterialId";
+        public static readonly string TrebleMaterialId = "NorviBex.MaterialId";
         public static readonly string TrebleGeometryGroupId = "tech.treble.geometry_group_id";
         public static readonly string TrebleMeshSourceObjectId = "tech.treble.mesh_source_object_id";
         public static readonly string TrebleSurfaceArea = "tech.treble.surface_area";
@@ -142,7 +142,7 @@ namespace FennoNex
             if (userData == null) return;
             // A clone is attached, so later changes to the caller's instance do not alter what is
             // stored on the layer.
-            GetLayer(doc, TreblePaths.TrebleRoot).UserData.Add((TrebleUserData)userData.Clone());
+            GetLayer(doc, TreblePaths.TrebleRoot).UserData.Add(userData.Clone());
         }
 
         public static Layer GetLayer(RhinoDoc doc, string layerPath, bool createIfMissing = true)
@@ -510,8 +510,6 @@ namespace FennoNex
                         // block disposes exportDoc and deletes the temporary folder.
                         return null;
                     }
-
-                    var layer = headlessDoc.Layers[layerIndex];
 
                     var failedCopyIds = new List<Guid>();
                     RhinoUtil.CopyLayerRecursive(headlessDoc, exportDoc, layerIndex, ref failedCopyIds);

@@ -23,7 +23,7 @@ namespace FennoNex
             {
                 TimeSpan timeUntil = futureTime.Value - DateTime.UtcNow;
                 // A time already passed shows 00:00:00 rather than a negative span.
-                if (timeUntil.TotalMilliseconds < 0) timeUntil = TimeSpan.FromSeconds(0);
+                if (timeUntil.TotalMilliseconds < 0) timeUntil = TimeSpan.Zero;
                 elapsedTime = timeUntil.ToString(@"hh\:mm\:ss");
             }
             return elapsedTime;

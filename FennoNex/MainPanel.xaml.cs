@@ -279,8 +279,8 @@ namespace FennoNex
 
         private void ListView_SizeChanged(object sender, SizeChangedEventArgs e)
         {
-            ListView listView = (sender) as ListView;
-            GridView gridView = (listView.View) as GridView;
+            ListView listView = sender as ListView;
+            GridView gridView = listView.View as GridView;
 
             // Column 0 takes the width left after the scrollbar and the other columns, and none
             // when the list is narrower than those.

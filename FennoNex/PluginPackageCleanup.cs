@@ -26,7 +26,7 @@ namespace FennoNex
       string rhinoVersionFolder = segments[segments.Length - 3];
       string packagesFolder = segments[segments.Length - 4];
 
-      return packagesFolder.Equals("packages", System.StringComparison.OrdinalIgnoreCase)
+      return packagesFolder.Equals("packages", StringComparison.OrdinalIgnoreCase)
         && IsRhinoMajorMinor(rhinoVersionFolder)
         && SemVersion.TryParse(version, SemVersionStyles.Any, out _);
     }
@@ -38,7 +38,7 @@ namespace FennoNex
     private static bool IsRhinoMajorMinor(string segment)
     {
       string[] parts = segment.Split('.');
-      return parts.Length == 2 && System.Linq.Enumerable.All(parts, p => p.Length > 0 && System.Linq.Enumerable.All(p, char.IsDigit));
+      return parts.Length == 2 && parts.All(p => p.Length > 0 && p.All(char.IsDigit));
     }
 
     // The immediate child directories that are stale, ordered as enumerated, never containing the current directory.
@@ -47,7 +47,7 @@ namespace FennoNex
     {
       var parsed = new List<(string Name, SemVersion Version)>();
       // Blank names are dropped and case-insensitive duplicates collapse to the first one seen.
-      foreach (var name in versionDirectoryNames.Where(n => !string.IsNullOrWhiteSpace(n)).Distinct(System.StringComparer.OrdinalIgnoreCase))
+      foreach (var name in versionDirectoryNames.Where(n => !string.IsNullOrWhiteSpace(n)).Distinct(StringComparer.OrdinalIgnoreCase))
       {
         if (SemVersion.TryParse(name, SemVersionStyles.Any, out var version))
           parsed.Add((name, version));
@@ -62,8 +62,8 @@ namespace FennoNex
       var highest = parsed.OrderByDescending(x => x.Version, SemVersion.SortOrderComparer).First();
 
       return parsed
-        .Where(x => !System.StringComparer.OrdinalIgnoreCase.Equals(x.Name, highest.Name)
-                    && !System.StringComparer.OrdinalIgnoreCase.Equals(x.Name, currentVersionDirectoryName))
+        .Where(x => !StringComparer.OrdinalIgnoreCase.Equals(x.Name, highest.Name)
+                    && !StringComparer.OrdinalIgnoreCase.Equals(x.Name, currentVersionDirectoryName))
         .Select(x => x.Name)
         .ToList();
     }
@@ -74,10 +74,10 @@ namespace FennoNex
     /// </summary>
     public static IReadOnlyList<string> RemoveStaleVersionDirectories(
         string currentVersionDirectory,
-        System.Func<string, IEnumerable<string>> getSiblingDirectories,
-        System.Action<string> deleteDirectory,
-        System.Action<string> onRemoved = null,
-        System.Action<string, System.Exception> onError = null)
+        Func<string, IEnumerable<string>> getSiblingDirectories,
+        Action<string> deleteDirectory,
+        Action<string> onRemoved = null,
+        Action<string, Exception> onError = null)
     {
       var removed = new List<string>();
       if (!IsRhinoPackageVersionDirectory(currentVersionDirectory))
@@ -92,7 +92,7 @@ namespace FennoNex
       string currentName = normalized.Substring(split + 1);
 
       // Map the leaf folder name back to the caller's full path so deletion targets real paths even if casing differs.
-      var siblingsByName = new Dictionary<string, string>(System.StringComparer.OrdinalIgnoreCase);
+      var siblingsByName = new Dictionary<string, string>(StringComparer.OrdinalIgnoreCase);
       foreach (string sibling in getSiblingDirectories(parentFull))
       {
         if (!string.IsNullOrWhiteSpace(sibling))
@@ -110,7 +110,7 @@ namespace FennoNex
           removed.Add(full);
           onRemoved?.Invoke(full);
         }
-        catch (System.Exception ex)
+        catch (Exception ex)
         {
           onError?.Invoke(full, ex);
         }

@@ -199,7 +199,7 @@ public static class Import
                     nameof(TryFetchModel), invalidObjects.Count);
                 if (invalidObjects.Any())
                 {
-                    RhinoUtil.ShowError($"{invalidObjects.Count()} objects from the source geometry could not be copied.", "Error fetching model");
+                    RhinoUtil.ShowError($"{invalidObjects.Count} objects from the source geometry could not be copied.", "Error fetching model");
                     return false;
                 }
 
@@ -287,7 +287,7 @@ public static class Import
             {
                 if (!doc.Layers.Purge(tempCurrentLayerIdx, true))
                 {
-                    _log.Error($"Could not purge temporary current layer");
+                    _log.Error("Could not purge temporary current layer");
                 }
             }
         }

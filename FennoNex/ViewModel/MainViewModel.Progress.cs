@@ -1,4 +1,5 @@
 using System;
+using AsyncAwaitBestPractices;
 using Microsoft.Extensions.Logging;
 using CommunityToolkit.Mvvm.ComponentModel;
 using System.Collections.Generic;
@@ -57,9 +58,7 @@ public sealed partial class MainViewModel : ObservableObject
         // The task is started without awaiting, so a quick change of space can leave more than one
         // load running at once; errors are routed to the log instead of surfacing as unobserved
         // task exceptions.
-        AsyncAwaitBestPractices.SafeFireAndForgetExtensions.SafeFireAndForget(
-            LoadFetchDialogModelBases(), e => _log.LogError(e, "LoadFetchDialogModelBases failed")
-        );
+        LoadFetchDialogModelBases().SafeFireAndForget(e => _log.LogError(e, "LoadFetchDialogModelBases failed"));
     }
 
     #endregion

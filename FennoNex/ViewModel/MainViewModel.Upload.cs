@@ -46,7 +46,7 @@ public sealed partial class MainViewModel : ObservableObject
             }
             tempFolder = IOUtil.GetTempFolder();
 
-            Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(_log, "{Method}: init completed after {Elapsed} ms", nameof(UploadModel), totalStopwatch.ElapsedMilliseconds);
+            _log.LogInformation("{Method}: init completed after {Elapsed} ms", nameof(UploadModel), totalStopwatch.ElapsedMilliseconds);
 
             var clientGeometryHash = _rhinoDocService.GetTrebleGeometryHash();
             if (clientGeometryHash == null)
@@ -75,14 +75,14 @@ public sealed partial class MainViewModel : ObservableObject
                 return null;
             }
 
-            Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(_log, "{Method}: hash check completed after {Elapsed} ms", nameof(UploadModel), totalStopwatch.ElapsedMilliseconds);
+            _log.LogInformation("{Method}: hash check completed after {Elapsed} ms", nameof(UploadModel), totalStopwatch.ElapsedMilliseconds);
 
             if (!_rhinoDocService.TryCreateSourceGeometryZip(tempFolder, out var zipFileName, out var zipFilePath))
             {
                 return null;
             }
 
-            Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(_log, "{Method}: geometry export completed after {Elapsed} ms", nameof(UploadModel), totalStopwatch.ElapsedMilliseconds);
+            _log.LogInformation("{Method}: geometry export completed after {Elapsed} ms", nameof(UploadModel), totalStopwatch.ElapsedMilliseconds);
 
             var referenceId = _rhinoDocService.GetTrebleReferenceId();
             var userId = _userContext.CurrentUser?.Id.ToString() ?? throw new InvalidOperationException("No user logged in");
@@ -108,7 +108,7 @@ public sealed partial class MainViewModel : ObservableObject
                 return null;
             }
 
-            Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(_log, "{Method}: source geometry uploaded (id={UploadId}) after {Elapsed} ms", nameof(UploadModel), sourceGeometryId, totalStopwatch.ElapsedMilliseconds);
+            _log.LogInformation("{Method}: source geometry uploaded (id={UploadId}) after {Elapsed} ms", nameof(UploadModel), sourceGeometryId, totalStopwatch.ElapsedMilliseconds);
 
             var checkProgress = new Progress<GeometryCheckProgress>(p =>
             {
@@ -146,7 +146,7 @@ public sealed partial class MainViewModel : ObservableObject
                 _dialogService.ShowError($"Invalid mesh upload ID format: {geometryCheckResult.MeshUploadId}", "Upload failed");
                 return null;
             }
-            Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(_log, "{Method}: geometry check completed (meshUploadId={MeshUploadId}) after {Elapsed} ms", nameof(UploadModel), meshUploadId, totalStopwatch.ElapsedMilliseconds);
+            _log.LogInformation("{Method}: geometry check completed (meshUploadId={MeshUploadId}) after {Elapsed} ms", nameof(UploadModel), meshUploadId, totalStopwatch.ElapsedMilliseconds);
 
             // An unsaved document has no name, so a random GUID keeps the thumbnail file name
             // unique within the temp folder.
@@ -224,7 +224,7 @@ public sealed partial class MainViewModel : ObservableObject
             UploadBytesTransferred = 0;
             IsBusy = false;
             totalStopwatch.Stop();
-            Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(_log, "{Method}: completed after {Elapsed} ms", nameof(UploadModel), totalStopwatch.ElapsedMilliseconds);
+            _log.LogInformation("{Method}: completed after {Elapsed} ms", nameof(UploadModel), totalStopwatch.ElapsedMilliseconds);
             IOUtil.DeleteFolder(tempFolder);
         }
 
