@@ -72,22 +72,22 @@ namespace FennoNex
                 // split into ["A", "B"]. A layer name that itself contains a colon cannot be
                 // addressed.
                 var parentLayerNames = path.Replace("::", ":").Split(':');
-                string path2 = "";
+                string partialPath = "";
                 Layer parentLayer = null;
                 int layerIdx = -1;
                 foreach (var parentLayerName in parentLayerNames)
                 {
                     // The first segment has no "::" prefix, so "A::B::C" is rebuilt as "A", then
                     // "A::B", then "A::B::C", and each level is looked up in turn.
-                    if (string.IsNullOrWhiteSpace(path2))
+                    if (string.IsNullOrWhiteSpace(partialPath))
                     {
-                        path2 += parentLayerName;
+                        partialPath += parentLayerName;
                     }
                     else
                     {
-                        path2 += "::" + parentLayerName;
+                        partialPath += "::" + parentLayerName;
                     }
-                    layerIdx = doc.Layers.FindByFullPath(path2, -1);
+                    layerIdx = doc.Layers.FindByFullPath(partialPath, -1);
 
                     if (layerIdx < 0)
                     {
@@ -98,7 +98,7 @@ namespace FennoNex
                         System.Drawing.Color color = colorOverride == null ? Color.Black : (Color)colorOverride;
                         // An explicit colorOverride always wins; only without it is layerColorMap
                         // consulted, falling back to black.
-                        if (colorOverride == null && !layerColorMap.TryGetValue(path2, out color))
+                        if (colorOverride == null && !layerColorMap.TryGetValue(partialPath, out color))
                         {
                             color = Color.Black;
                         }
@@ -112,8 +112,8 @@ namespace FennoNex
 
                         if (layerIdx < 0)
                         {
-                            errorMsg = $"Could not add layer \"{path2}\"";
-                            _log.Error("Unable to add {LayerPath} layer to document {RhinoDocPath}", path2, doc.Path);
+                            errorMsg = $"Could not add layer \"{partialPath}\"";
+                            _log.Error("Unable to add {LayerPath} layer to document {RhinoDocPath}", partialPath, doc.Path);
                             return false;
                         }
                     }

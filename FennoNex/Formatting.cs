@@ -18,15 +18,15 @@ namespace FennoNex
 
         public static string FormatTimeUntil(DateTime? futureTime)
         {
-            string elapsedTime = "--:--:--";
+            string remainingTime = "--:--:--";
             if (futureTime != null)
             {
                 TimeSpan timeUntil = futureTime.Value - DateTime.UtcNow;
                 // A time already passed shows 00:00:00 rather than a negative span.
                 if (timeUntil.TotalMilliseconds < 0) timeUntil = TimeSpan.Zero;
-                elapsedTime = timeUntil.ToString(@"hh\:mm\:ss");
+                remainingTime = timeUntil.ToString(@"hh\:mm\:ss");
             }
-            return elapsedTime;
+            return remainingTime;
         }
     }
 }

@@ -125,20 +125,20 @@ public static class Host
 
     private static string GetEnvironmentName()
     {
-        string? config = AssemblyUtil.GetEnvironmentName();
+        string? name = AssemblyUtil.GetEnvironmentName();
         // An empty or missing build setting maps to "dev". An unknown name throws, so startup
         // fails instead of loading the wrong appsettings file.
-        if (string.IsNullOrWhiteSpace(config)) return "dev";
+        if (string.IsNullOrWhiteSpace(name)) return "dev";
 
         // Normalize only common synonyms here; anything else is a build-config mistake.
-        return config.ToLowerInvariant() switch
+        return name.ToLowerInvariant() switch
         {
             "local" => "dev",
             "dev" or "development" => "dev",
             "staging" => "staging",
             "prod" or "production" => "prod",
             _ => throw new InvalidOperationException(
-                $"Invalid environment name: {config}. Valid values are local, dev, staging, prod.")
+                $"Invalid environment name: {name}. Valid values are local, dev, staging, prod.")
         };
     }
 

@@ -141,7 +141,7 @@ namespace FennoNex
             // Immediately update HasTrebleGeometry so the UI responds
             // without waiting for the async hash comparison.
             if (DataContext is MainViewModel vm)
-                vm.RefreshHasTrebleGeometryPublic();
+                vm.RefreshHasTrebleGeometry();
 
             // The epoch is captured when the event fires, so the view model can tell a stale check
             // from one scheduled after later changes. -1 means there was no view model.

@@ -40,8 +40,8 @@ namespace FennoNex
       // The whole object is stored as one JSON string under its type name, matching the key Read
       // looks up.
       ArchivableDictionary dictionary = new ArchivableDictionary(1, nameof(TrebleUserData));
-      var trebleSimulation = JsonSerializer.Serialize(this);
-      dictionary.Set(nameof(TrebleUserData), trebleSimulation);
+      var json = JsonSerializer.Serialize(this);
+      dictionary.Set(nameof(TrebleUserData), json);
       archive.WriteDictionary(dictionary);
       return true; // Return true to indicate successful write.
     }

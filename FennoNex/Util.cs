@@ -91,8 +91,8 @@ public class Util
 
   internal static async Task DownloadLatestPlugin(string destFolder)
   {
-    var task = Host.GetService<ITrebleAppApi>();
-    var res = await task.GetLatestUrlAsync();
+    var trebleAppApi = Host.GetService<ITrebleAppApi>();
+    var res = await trebleAppApi.GetLatestUrlAsync();
     // The first local, existing, writable Package Manager source wins; entries starting with
     // "http" are skipped as remote feeds.
     var packageManagerSource = Rhino.ApplicationSettings.PackageManagerSettings.Sources.Split(';')

@@ -119,7 +119,7 @@ namespace FennoNex.ViewModel
                 string emailVerifiedClaim = jsonToken.Claims.FirstOrDefault(c => c.Type == "email_verified")?.Value;
                 // A missing or unparseable email_verified claim counts as verified; only an
                 // explicit "false" marks the user unverified.
-                bool isEmailVerified = string.IsNullOrWhiteSpace(emailVerifiedClaim) || !bool.TryParse(emailVerifiedClaim, out var _v) || _v;
+                bool isEmailVerified = string.IsNullOrWhiteSpace(emailVerifiedClaim) || !bool.TryParse(emailVerifiedClaim, out var verified) || verified;
 
                 UserEmail = emailClaim ?? "";
 
@@ -618,7 +618,7 @@ namespace FennoNex.ViewModel
         /// </summary>
         public void OnDocumentGeometryChanged(long scheduledEpoch = -1)
         {
-            RefreshHasTrebleGeometryPublic();
+            RefreshHasTrebleGeometry();
 
             // A running check owns the geometry state, so change events must not clear it mid-run;
             // HasTrebleGeometry is still refreshed above.
@@ -689,7 +689,7 @@ namespace FennoNex.ViewModel
                 SelectedModelBaseView = null;
 
                 HasTrebleMetadata = _rhinoDocService.HasTrebleMetadata();
-                RefreshHasTrebleGeometryPublic();
+                RefreshHasTrebleGeometry();
                 // Loading needs an authenticated session; otherwise only the local flags are
                 // refreshed.
                 if (IsAuthenticated)
@@ -714,7 +714,7 @@ namespace FennoNex.ViewModel
                     return;
 
                 HasTrebleMetadata = _rhinoDocService.HasTrebleMetadata();
-                RefreshHasTrebleGeometryPublic();
+                RefreshHasTrebleGeometry();
 
                 // Clear stale check state when the document changed while the panel was hidden.
                 if (HasGeometryCheckResults && _lastCheckedGeometryHash is not null)
@@ -742,7 +742,7 @@ namespace FennoNex.ViewModel
         }
 
         /// <summary>Updates <see cref="HasTrebleGeometry"/> only (no metric recomputation). No POST.</summary>
-        public void RefreshHasTrebleGeometryPublic()
+        public void RefreshHasTrebleGeometry()
         {
             // Exceptions are logged and HasTrebleGeometry keeps its previous value.
             try

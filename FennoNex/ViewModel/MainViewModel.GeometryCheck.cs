@@ -79,14 +79,14 @@ namespace FennoNex.ViewModel
 
                     GeometryCheckStatus = "Exporting geometry...";
                     tempFolder = IOUtil.GetTempFolder();
-                    if (!_rhinoDocService.TryCreateSourceGeometryZip(tempFolder, out var zipPath, out var fileName))
+                    if (!_rhinoDocService.TryCreateSourceGeometryZip(tempFolder, out var zipFileName, out var zipFilePath))
                     {
                         GeometryCheckStatus = "Failed to export geometry for check.";
                         return;
                     }
 
                     GeometryCheckStatus = "Uploading geometry for check...";
-                    var uuid = _userContext.CurrentUser?.Id.ToString() ?? throw new InvalidOperationException("No user logged in");
+                    var userId = _userContext.CurrentUser?.Id.ToString() ?? throw new InvalidOperationException("No user logged in");
                     // Progress<T> posts callbacks to the context captured at construction, so when
                     // this runs on the UI thread the bound upload properties are set there.
                     var progress = new Progress<(long BytesTransferred, long TotalBytes)>(p =>
@@ -94,9 +94,9 @@ namespace FennoNex.ViewModel
                         UploadBytesTransferred = p.BytesTransferred;
                         UploadTotalBytes = p.TotalBytes;
                     });
-                    // zipPath and fileName are non-null here because TryCreateSourceGeometryZip
-                    // returned true.
-                    var result = await UploadFile(_binaryStoreApi, uuid, zipPath!, fileName!, progress);
+                    // zipFileName and zipFilePath are non-null here because
+                    // TryCreateSourceGeometryZip returned true.
+                    var result = await UploadFile(_binaryStoreApi, userId, zipFileName!, zipFilePath!, progress);
                     UploadTotalBytes = 0;
                     UploadBytesTransferred = 0;
                     // The store returns the ID as a string; anything that does not parse as a long
@@ -109,7 +109,7 @@ namespace FennoNex.ViewModel
 
                     GeometryCheckStatus = "Geometry check running...";
 
-                    var progress2 = new Progress<GeometryCheckProgress>(p =>
+                    var checkProgress = new Progress<GeometryCheckProgress>(p =>
                     {
                         GeometryCheckStatus = p.Status;
                         IsGeometryCheckProgressVisible = p.Percent.HasValue;
@@ -121,7 +121,7 @@ namespace FennoNex.ViewModel
                     // handler.
                     using var timeoutCts = new CancellationTokenSource(TimeSpan.FromMinutes(10));
                     using var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(_geometryCheckCts.Token, timeoutCts.Token);
-                    var runResult = await _geometryCheckService.RunAsync(uploadId, progress2, linkedCts.Token);
+                    var runResult = await _geometryCheckService.RunAsync(uploadId, checkProgress, linkedCts.Token);
                     _log.LogInformation("Geometry check result: MeshUploadId={MeshUploadId}, ErrorMessage={ErrorMessage}, HasFeedback={HasFeedback}",
                         runResult?.MeshUploadId, runResult?.ErrorMessage, runResult?.Feedback != null);
 
@@ -235,13 +235,13 @@ namespace FennoNex.ViewModel
                 {
                     var modelBases = await _trebleApi.GetModelBasesAsync(FetchDialogSelectedSpace.Id);
 
-                    var modelIds = modelBases.Select(x => x.Id).ToList();
-                    var thumbnails = await _trebleApi.GetThumbnailsForModelBasesAsync(modelIds);
+                    var modelBaseIds = modelBases.Select(x => x.Id).ToList();
+                    var thumbnails = await _trebleApi.GetThumbnailsForModelBasesAsync(modelBaseIds);
                     // Thumbnails are looked up by base ID; a base with no thumbnail gets the
                     // default value from TryGetValue.
                     var thumbnailDict = thumbnails.ToDictionary(x => x.Key, y => y.Value);
 
-                    var mbViews = new List<ModelBaseView>();
+                    var modelBaseViews = new List<ModelBaseView>();
                     foreach (var modelBase in modelBases)
                     {
                         thumbnailDict.TryGetValue(modelBase.Id, out var thumbnail);
@@ -260,10 +260,10 @@ namespace FennoNex.ViewModel
                             }
                             var item = ModelBaseView.FromBase(modelBase, latestModel, thumbnail);
                             item.IsCurrentGeometry = modelBase.Id == SelectedModelBase?.Id;
-                            mbViews.Add(item);
+                            modelBaseViews.Add(item);
                         }
                     }
-                    FetchDialogModelBases = new List<ModelBaseView>(mbViews.OrderByDescending(x => x.CreatedAt));
+                    FetchDialogModelBases = new List<ModelBaseView>(modelBaseViews.OrderByDescending(x => x.CreatedAt));
                 }
             }
             finally

@@ -51,7 +51,7 @@ public sealed partial class MainViewModel : ObservableObject
         // Gaining metadata re-evaluates whether Treble geometry is present. Losing it clears any
         // geometry check state.
         if (value)
-            RefreshHasTrebleGeometryPublic();
+            RefreshHasTrebleGeometry();
         else
             ClearGeometryCheckState();
     }

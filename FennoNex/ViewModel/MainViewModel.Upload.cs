@@ -150,11 +150,11 @@ public sealed partial class MainViewModel : ObservableObject
 
             // An unsaved document has no name, so a random GUID keeps the thumbnail file name
             // unique within the temp folder.
-            var thumbnailPath = Path.ChangeExtension(_rhinoDocService.GetDocumentName() ?? $"{Guid.NewGuid()}.3dm", ".png");
-            var thumbnailFullPath = Path.Combine(tempFolder, thumbnailPath);
+            var thumbnailFileName = Path.ChangeExtension(_rhinoDocService.GetDocumentName() ?? $"{Guid.NewGuid()}.3dm", ".png");
+            var thumbnailFullPath = Path.Combine(tempFolder, thumbnailFileName);
             // The thumbnail is optional: if saving fails, the revision is created without one.
             if (_rhinoDocService.TrySaveThumbnail(thumbnailFullPath))
-                thumbnailUpload = await Util.UploadFile(_binaryStoreApi, userId, thumbnailPath, thumbnailFullPath, progress: null);
+                thumbnailUpload = await Util.UploadFile(_binaryStoreApi, userId, thumbnailFileName, thumbnailFullPath, progress: null);
 
             var pluginVersion = Util.GetPluginVersion();
 

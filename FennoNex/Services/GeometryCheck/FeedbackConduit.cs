@@ -73,7 +73,7 @@ public class FeedbackConduit : DisplayConduit
 
         // Geometry arrives in meters; scale to whatever unit the host document is using
         // *right now* so the overlay lands at the geometry's actual location in the viewport.
-        double docToMeters = GetMetersToDocScale();
+        double metersToDoc = GetMetersToDocScale();
 
         // Each offense appends exactly one entry, whether it parsed or not, so positions stay
         // aligned with GeometryData.
@@ -82,7 +82,7 @@ public class FeedbackConduit : DisplayConduit
             var offenseLines = new List<Line>();
             try
             {
-                var points = ParsePoints(offense, item.Shape, docToMeters);
+                var points = ParsePoints(offense, item.Shape, metersToDoc);
                 // A single point cannot form a segment, so an empty entry is stored to keep index
                 // alignment.
                 if (points == null || points.Count < 2)
@@ -176,12 +176,12 @@ public class FeedbackConduit : DisplayConduit
         {
             if (offenseElement.ValueKind == JsonValueKind.Array)
             {
-                foreach (var coordElemId in offenseElement.EnumerateArray())
+                foreach (var vertexElem in offenseElement.EnumerateArray())
                 {
-                    if (coordElemId.ValueKind == JsonValueKind.Array)
+                    if (vertexElem.ValueKind == JsonValueKind.Array)
                     {
                         var coords = new List<double>();
-                        foreach (var coordNumElem in coordElemId.EnumerateArray())
+                        foreach (var coordNumElem in vertexElem.EnumerateArray())
                         {
                             // Non-numeric coordinates are skipped rather than rejected, so the
                             // remaining numbers shift into X, Y and Z.
