@@ -37,7 +37,7 @@ public sealed partial class MainViewModel : ObservableObject
         LoadFetchDialogSpaces(version).SafeFireAndForget(e => _log.LogError(e, "LoadFetchDialogSpaces failed"));
     }
 
-    // ── Trebleshot state ──────────────────────────────────────────────────
+    // ── Treble metadata ───────────────────────────────────────────────────
 
     /// <summary>
     /// The primary button's text, command and parameter all depend on this flag, so all three are
@@ -108,7 +108,7 @@ public sealed partial class MainViewModel : ObservableObject
 
     // Called by MVVM source-gen when SelectedFeedbackItem changes — ensures conduit
     // always reflects the new selection regardless of which code path triggered it
-    // (badge click, nav arrow, or programmatic from OnRedrawFeedback/ToggleZoomFeedback).
+    // (badge click, a check preselecting its first item, or clearing the check state).
     partial void OnSelectedFeedbackItemChanged(FeedbackItem? oldValue, FeedbackItem? newValue)
     {
         if (oldValue is not null)
