@@ -10,7 +10,7 @@ namespace FennoNex.Controls
     public static class ScrollSpeedBehavior
     {
         /// <summary>
-        /// Dependecy property that indicates the scroll factor
+        /// Dependency property that indicates the scroll factor
         /// </summary>
         public static readonly DependencyProperty ScrollFactorProperty =
             DependencyProperty.RegisterAttached(

@@ -719,7 +719,7 @@ namespace FennoNex.Controls
 			}
 		}
 
-			private void ScrollPendingIntoView()
+		private void ScrollPendingIntoView()
 		{
 			if (_pendingItem == null) return;
 

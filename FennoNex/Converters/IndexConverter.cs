@@ -19,11 +19,11 @@ namespace FennoNex.Converters
         /// Method executed when the index converter is called
         /// </summary>
         /// <param name="value"></param>
-        /// <param name="TargetType"></param>
+        /// <param name="targetType"></param>
         /// <param name="parameter"></param>
         /// <param name="culture"></param>
         /// <returns></returns>
-        public object Convert(object value, Type TargetType, object parameter, CultureInfo culture)
+        public object Convert(object value, Type targetType, object parameter, CultureInfo culture)
         {
             // The binding must pass the ListViewItem container itself, not the data item, or this
             // cast throws.
