@@ -353,11 +353,17 @@ public class TrebleAppApi : ITrebleAppApi
 	public async System.Threading.Tasks.Task<UserDto?> CreateUserAsync(UserDto user)
 		=> await PostAsync<UserDto>("/api/User/CreateUser", user);
 
-	public async System.Threading.Tasks.Task<StringResponse> GetLatestUrlAsync()
+	public System.Threading.Tasks.Task<StringResponse> GetLatestUrlAsync()
+		=> PostPluginQueryAsync("/api/Plugin/GetLatestUrl");
+
+	public System.Threading.Tasks.Task<StringResponse> GetMinSupportedVersionAsync()
+		=> PostPluginQueryAsync("/api/Plugin/GetMinSupportedVersion");
+
+	private async System.Threading.Tasks.Task<StringResponse> PostPluginQueryAsync(string path)
 	{
 		// An empty string body is sent, so the POST carries content, unlike the body-less
 		// PostAsync.
-		var url = $"{_baseUrl}/api/Plugin/GetLatestUrl?application=rhino";
+		var url = $"{_baseUrl}{path}?application=rhino";
 		using var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, url)
 		{
 			Content = new System.Net.Http.StringContent(string.Empty),
@@ -367,30 +373,9 @@ public class TrebleAppApi : ITrebleAppApi
 		var response = await _httpClient.SendAsync(request);
 		try
 		{
-			await EnsureSuccessOrThrowAsync(response, "/api/Plugin/GetLatestUrl");
+			await EnsureSuccessOrThrowAsync(response, path);
 			// The body may be a bare string or a JSON string literal. Trimming whitespace and then
 			// quotes handles both, for example "\"1.2.0\"" becomes 1.2.0.
-			var value = (await response.Content.ReadAsStringAsync()).Trim().Trim('"');
-			return new StringResponse { Value = value };
-		}
-		finally
-		{
-			response.Dispose();
-		}
-	}
-
-	public async System.Threading.Tasks.Task<StringResponse> GetMinSupportedVersionAsync()
-	{
-		var url = $"{_baseUrl}/api/Plugin/GetMinSupportedVersion?application=rhino";
-		using var request = new System.Net.Http.HttpRequestMessage(System.Net.Http.HttpMethod.Post, url)
-		{
-			Content = new System.Net.Http.StringContent(string.Empty),
-		};
-		request.Options.Set(TrebleHttpRequestHandler.SkipAuthenticationOption, true);
-		var response = await _httpClient.SendAsync(request);
-		try
-		{
-			await EnsureSuccessOrThrowAsync(response, "/api/Plugin/GetMinSupportedVersion");
 			var value = (await response.Content.ReadAsStringAsync()).Trim().Trim('"');
 			return new StringResponse { Value = value };
 		}
